@@ -6,6 +6,7 @@ using CSRender;
 using System.Linq;
 using System.Management;
 using System.Runtime.Serialization;
+using UtHash = CSRender.UtHash;
 
 namespace xChangeWCFPipeGEN {
 public class SVR_T {

@@ -25,5 +25,9 @@ namespace xChangeWCFPipe
         //パラメータファイルを読み出す
         [OperationContract]
         CSRenderMain.ParamData GetParam();
+
+        //パラメータを設定する
+        [OperationContract]
+        void SetParam(CSRenderMain.ParamData pm);
     }
 }

@@ -355,6 +355,7 @@ namespace CSRenderMain
                         if( pm.bMkHash){
                             if( bMainProc ){
                                 var mkHashFile = Path.Combine(outuptImageDir, Path.GetFileName(pm.pdfPath)+".hash");
+                                Directory.CreateDirectory(outuptImageDir);
                                 hashData.save(mkHashFile);
                             }
                             else{
@@ -438,7 +439,7 @@ namespace CSRenderMain
                                 var exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
                                 //別プロセスで実行（安定性向上）
-                                var p=Ut.Ut.DoCmd(new string[] {exePath,"/SubExe", svrName+":"+svrPipeName }, isCatch: true, wait: false, hidden: false,poriority: -1 );
+                                var p=Ut.Ut.DoCmd(new string[] {exePath,"/SubExe", svrName+":"+svrPipeName }, bWait: false );
                                 p.WaitForExit();
                                 int retProc=p.ExitCode;
                                 RenderPDF.echo($"retProc={retProc}");
@@ -489,7 +490,7 @@ namespace CSRenderMain
                         if( hashDataRef ==null ){
                             //自分呼び出し
                             var exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                            var p=Ut.Ut.DoCmd(new string[] {exePath,"/MkHash",pm.pdfPathRef,"/D",pm.dpi,"/"+pm.imageType ,"/JPEGQ",pm.jpegQ}, isCatch: true, wait: true, hidden: false,poriority: -1 );
+                            var p=Ut.Ut.DoCmd(new string[] {exePath,"/MkHash",pm.pdfPathRef,"/D",pm.dpi,"/"+pm.imageType ,"/JPEGQ",pm.jpegQ}, bWait: true );
                             p.WaitForExit();
                     
                             hashDataRef= HashData.load(pm.pdfPathRef,hashKind,pm.dpi,pm.boxSelect,pm.imageType,pm.jpegQ,ref hashFilePathRef);
@@ -502,7 +503,7 @@ namespace CSRenderMain
                         }
                         {
                         var exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                        var p=Ut.Ut.DoCmd(new string[] {exePath,"/MkHash",pm.pdfPath,"/D",pm.dpi,"/"+pm.imageType ,"/JPEGQ",pm.jpegQ}, isCatch: true, wait: true, hidden: false,poriority: -1 );
+                        var p=Ut.Ut.DoCmd(new string[] {exePath,"/MkHash",pm.pdfPath,"/D",pm.dpi,"/"+pm.imageType ,"/JPEGQ",pm.jpegQ}, bWait: true );
                         p.WaitForExit();
                 
                         hashDataTgt= HashData.load(pm.pdfPath,hashKind,pm.dpi,pm.boxSelect,pm.imageType,pm.jpegQ,ref hashFilePath);
