@@ -14,7 +14,6 @@ namespace PdfiumViewer
 	[Flags]
 	public enum PdfRenderFlags
 	{
-		None = 0,
 		/// <summary>dpiからページサイズ x dpi/72 の画素数を求める</summary>
 		CorrectFromDpi = 0x1000000,
 		/// <summary>PDFiumの印刷モード (FPDF_PRINTING)</summary>
