@@ -31,6 +31,7 @@ public class Ut {
          subP.Close();
          subP.Dispose();
          Console.WriteLine("SetAutoSelfKillByMainProcEnd:Exited Event!!!!(afer10sec)");
+         Process.GetCurrentProcess().Kill(); //自己終了
       });
       _SingletonProc = proc;
    }
@@ -65,6 +66,7 @@ public class Ut {
       } else {
          subProc.StartInfo.UseShellExecute = true;// GUIアプリと共有コンソールを使用しない
          subProc.StartInfo.CreateNoWindow = true; // コマンドプロンプト(黒いの)を表示しない
+         subProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden; // UseShellExecuteではCreateNoWindowが効かないため
       }
       subProc.Start();
       //外部プロセス終了待ち

@@ -64,6 +64,14 @@ namespace CSRender.Tests
 				Directory.GetFiles(Path.Combine(dir, "diff")).Select(Path.GetFileName).OrderBy(x => x));
 
 			Assert.Equal(0, TestPdf.Run(dir, "/FC", "a.pdf", "a.pdf").Code);
+
+			// 比較相手にないページは不一致、画像はTgtのみ
+			TestPdf.Write(Path.Combine(dir, "short.pdf"), "1 0 0");
+			r = TestPdf.Run(dir, "/FC", "a.pdf", "short.pdf", "/O", "diff2");
+			Assert.Equal(2, r.Code);
+			Assert.Equal(new[] { "[OK]:a.pdf.1", "[@Difference]:a.pdf.2", "[@Difference]:a.pdf.3" }, Results(r.Output));
+			Assert.Equal(new[] { "a.pdf.2.tgt.jpg", "a.pdf.3.tgt.jpg" },
+				Directory.GetFiles(Path.Combine(dir, "diff2")).Select(Path.GetFileName).OrderBy(x => x));
 		}
 
 		[Fact]

@@ -77,6 +77,20 @@ namespace CSRender.Tests
 		}
 
 		[Fact]
+		public void SaveImage_ShortTypeName_SavesInThatFormat()
+		{
+			var path = Path.Combine(TestPdf.NewDir(), "a.tif");
+			using (var bmp = new Bitmap(10, 10))
+			{
+				new UtImage.Enc().SaveImage(bmp, path, "tif");
+			}
+			using (var saved = new Bitmap(path))
+			{
+				Assert.Equal(System.Drawing.Imaging.ImageFormat.Tiff, saved.RawFormat);
+			}
+		}
+
+		[Fact]
 		public void MissingPdf_ExitsMinusOne()
 		{
 			var r = TestPdf.Run(TestPdf.NewDir(), "none.pdf");

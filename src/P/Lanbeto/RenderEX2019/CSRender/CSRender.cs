@@ -149,7 +149,9 @@ namespace CSRender
 			}
 			var rect = new RectangleF(0f, 0f, bmpG.Size.Width, bmpG.Size.Height);
 			var fmt = System.Drawing.Imaging.PixelFormat.Format24bppRgb;
-			return bmpG.Clone(rect, fmt);
+			var bmpRgb = bmpG.Clone(rect, fmt);
+			bmpG.Dispose();
+			return bmpRgb;
 		}
 
 		/// <summary>
@@ -290,7 +292,7 @@ namespace CSRender
 			// @pageno,没,并び替えのため
 			SortedDictionary<int, string> fcResultMsg = new SortedDictionary<int, string>();
 
-			var pOptions = new System.Threading.Tasks.ParallelOptions() { MaxDegreeOfParallelism = 4 };
+			var pOptions = new System.Threading.Tasks.ParallelOptions() { MaxDegreeOfParallelism = nPageThreadNum };
 			Parallel.ForEach(pageRangeArray, pOptions, (i) =>
 			{
 				// tgtHF と refHF のどちらか和ある場合は処理を取得する。
@@ -314,7 +316,11 @@ namespace CSRender
 					}
 				}
 
-				if (refHf == null)
+				if ((int)i > docGRef.PageCount)
+				{
+					// 比較相手にないページ（hashRefは空のまま不一致）
+				}
+				else if (refHf == null)
 				{
 					// Refの描画・保存
 					bmpCacheRef = RenderPageStream(docGRef, (int)i - 1, pm);
@@ -364,19 +370,23 @@ namespace CSRender
 					}
 
 
-					if (bmpCacheRef == null)
+					// 比較相手にないページはTgtの画像のみ
+					if ((int)i <= docGRef.PageCount)
 					{
-						// Refの描画・保存
-						bmpCacheRef = RenderPageStream(docGRef, (int)i - 1, pm);
-					}
-					otPath = Path.Combine(otDir, string.Format("{0}.{1}.ref.{2}", otBaseName, i, otExtention));
-					using (var bitmapRef = new Bitmap(bmpCacheRef))
-					{
-						UtImage.Enc enc = new Enc(pm.ImageType);
-						enc.JpegQuality = pm.JpegQ;
-						bitmapRef.SetResolution((float)pm.Dpi, (float)pm.Dpi);
-						enc.SaveImage(bitmapRef, otPath);
-						bitmapRef.Dispose();
+						if (bmpCacheRef == null)
+						{
+							// Refの描画・保存
+							bmpCacheRef = RenderPageStream(docGRef, (int)i - 1, pm);
+						}
+						otPath = Path.Combine(otDir, string.Format("{0}.{1}.ref.{2}", otBaseName, i, otExtention));
+						using (var bitmapRef = new Bitmap(bmpCacheRef))
+						{
+							UtImage.Enc enc = new Enc(pm.ImageType);
+							enc.JpegQuality = pm.JpegQ;
+							bitmapRef.SetResolution((float)pm.Dpi, (float)pm.Dpi);
+							enc.SaveImage(bitmapRef, otPath);
+							bitmapRef.Dispose();
+						}
 					}
 				}
 				else

@@ -174,6 +174,7 @@ namespace CSRender.UtHash
 			using (var writer = JsonReaderWriterFactory.CreateJsonWriter(ms, Encoding.UTF8, true, true, "  "))
 			{
 				new DataContractJsonSerializer(typeof(HashData)).WriteObject(writer, this);
+				writer.Flush();
 				return Encoding.UTF8.GetString(ms.ToArray());
 				
 			}
@@ -247,6 +248,7 @@ namespace CSRender.UtHash
 					{
 						this.Files[baseName].PageHashCode.Add("");
 					}
+					nPage = pageNum;	// 作り直したページ数
 				}
 				//ページ数変化
 				if (nPage != pageNum)

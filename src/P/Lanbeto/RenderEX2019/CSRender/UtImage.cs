@@ -56,10 +56,11 @@ namespace CSRender.UtImage
 		public int	SaveImage(System.Drawing.Bitmap bitmap , string path, string imageType = null)
 		{
 			var	encParams = this.GetParams();
-			string it = imageType?.ToLower();
+			string it = imageType == null ? null : new Enc(imageType).ImageType;	// jpg,tifもMimeTypeの名前にする
 			if (encParams != null)
 			{
-				bitmap.Save(path, GetInfo(it), GetParams());
+				bitmap.Save(path, GetInfo(it), encParams);
+				encParams.Dispose();
 			}
 			else
 			{
@@ -71,10 +72,11 @@ namespace CSRender.UtImage
 		public int	SaveImage(System.Drawing.Image image , string path, string imageType = null )
 		{
 			var	encParams = this.GetParams();
-			string it = imageType?.ToLower();
+			string it = imageType == null ? null : new Enc(imageType).ImageType;	// jpg,tifもMimeTypeの名前にする
 			if (encParams != null)
 			{
-				image.Save(path, GetInfo(it), GetParams());
+				image.Save(path, GetInfo(it), encParams);
+				encParams.Dispose();
 			}
 			else
 			{

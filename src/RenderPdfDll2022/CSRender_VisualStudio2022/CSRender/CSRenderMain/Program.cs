@@ -78,7 +78,7 @@ namespace CSRenderMain
             while (argsQue.Count > 0)
             {
                 var arg = argsQue.Dequeue();
-                if (arg.First() == '-'){
+                if (arg.FirstOrDefault() == '-'){
                     arg=System.Text.RegularExpressions.Regex.Replace(arg,@"^\-", "/");
                 }
 
@@ -200,7 +200,7 @@ namespace CSRenderMain
                         pm.bVerbose = vStr2.Contains(vStr,eIgnoreCase); 
                 }
                 else if( isOpt(new[]{"/SubExe"}) ){
-                    pm.subExe = argsQue.Count > 0 ? argsQue.Dequeue() : null;
+                    pm.subExe = argsQue.Count > 0 ? argsQue.Dequeue() : "";
                     if( pm.subExe.Split(':').Length < 2 ){
                         Console.WriteLine("SubExe指定は\":\"区切りが必要: "+pm.subExe);
                         return -1;
@@ -214,7 +214,7 @@ namespace CSRenderMain
                     pm.resultPath = argsQue.Count > 0 ? argsQue.Dequeue() : "";
                 }
                 //無名１=PDFpath，無名２=PDF（ref）リファレンスpath
-                else if( arg.First()=='/' ){
+                else if( arg.FirstOrDefault()=='/' ){
                     Console.WriteLine("Warning::Ignore opt:"+arg);
                 }
                 else if( pm.pdfPath ==  ""  ){
@@ -327,7 +327,8 @@ namespace CSRenderMain
                 if( outuptImageDir == "" ){
                     if( isPdfDirOnly ){
                         var extStr = (pm.bFC ? ".DiffImage" : ".IMG");
-                        outuptImageDir = Path.Combine(Directory.GetParent(pm.pdfPath).FullName,Path.GetFileName(pm.pdfPath)+extStr);
+                        var pdfDirPath = pm.pdfPath.TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);   //末尾の区切りを除く
+                        outuptImageDir = Path.Combine(Directory.GetParent(pdfDirPath).FullName,Path.GetFileName(pdfDirPath)+extStr);
                         RenderPDF.echo("****Output dir="+outuptImageDir+" ******\n");
                         if( ! Directory.Exists(outuptImageDir) && ! pm.bMkHash ){
                             Directory.CreateDirectory(outuptImageDir);
@@ -472,7 +473,7 @@ namespace CSRenderMain
                                 RenderPDF.echo($"End tgt({curProcStr})");
                             }
 
-                            count--;
+                            Interlocked.Decrement(ref count);
                         })
                         .IsCompleted)
                         {
@@ -492,6 +493,7 @@ namespace CSRenderMain
                             var exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
                             var p=Ut.Ut.DoCmd(new string[] {exePath,"/MkHash",pm.pdfPathRef,"/D",pm.dpi,"/"+pm.imageType ,"/JPEGQ",pm.jpegQ}, bWait: true );
                             p.WaitForExit();
+                            p.Dispose();
                     
                             hashDataRef= HashData.load(pm.pdfPathRef,hashKind,pm.dpi,pm.boxSelect,pm.imageType,pm.jpegQ,ref hashFilePathRef);
                             if( hashDataRef !=null ){
@@ -505,6 +507,7 @@ namespace CSRenderMain
                         var exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
                         var p=Ut.Ut.DoCmd(new string[] {exePath,"/MkHash",pm.pdfPath,"/D",pm.dpi,"/"+pm.imageType ,"/JPEGQ",pm.jpegQ}, bWait: true );
                         p.WaitForExit();
+                        p.Dispose();
                 
                         hashDataTgt= HashData.load(pm.pdfPath,hashKind,pm.dpi,pm.boxSelect,pm.imageType,pm.jpegQ,ref hashFilePath);
                         if( hashDataTgt !=null ){
