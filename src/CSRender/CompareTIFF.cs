@@ -8,7 +8,7 @@ namespace CSRender
 	//PureVerify.exe に TIFF フォルダを渡して検版する (WPFの型は使わない)
 	public static class CompareTIFF
 	{
-		//PureVerify.exe を起動して検版し、最後に出力されたジョブフォルダを返す
+		//PureVerify.exe を起動して検版し、最後に出力されたジョブフォルダを返す。失敗したら例外
 		public static string runPureVerify(string targetDir, string referenceDir, string workDir, string shiftPixel, string colorMargin, string removePoint, string shadingOff, bool useSelReport, string reportPath)
 		{
 			List<string> args = new List<string> { targetDir, referenceDir, workDir, shiftPixel, colorMargin, removePoint, shadingOff };
@@ -16,8 +16,14 @@ namespace CSRender
 			{
 				args.Add(reportPath);
 			}
-			string output = OutputTIFF.run(Path.Combine(OutputTIFF.ExeDir(), "PureVerify.exe"), args);
-			return output.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries).Last();
+			int exitCode;
+			string output = OutputTIFF.run(Path.Combine(OutputTIFF.ExeDir(), "PureVerify.exe"), args, out exitCode);
+			string jobDir = output.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
+			if (exitCode != 0 || jobDir == null)
+			{
+				throw new System.InvalidOperationException("PureVerify.exe が失敗しました(終了コード" + exitCode + ")\r\n" + output);
+			}
+			return jobDir;
 		}
 
 		//レポート名 (ジョブフォルダ名.pdf)

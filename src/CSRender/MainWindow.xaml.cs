@@ -154,7 +154,10 @@ namespace CSRender
 			if (input.StartsWith("0"))
 			{
 				input = input.TrimStart('0');
-				input = "1" + input;
+				if (input == "" || !char.IsDigit(input[0]))	// 0ページだけを1ページにする
+				{
+					input = "1" + input;
+				}
 			}
 			box.Text = input;
 		}
@@ -507,6 +510,7 @@ namespace CSRender
 				logMsg += "例外の生じた処理：対象PDFのTIFF画像生成" + Environment.NewLine;
 				logMsg += ex.Message + "\n" + ex.StackTrace + Environment.NewLine;
 				File.AppendAllText(Path.Combine(ErrLogFileDir, "CSRender.log"), logMsg);
+				return;
 			}
 
 			//リファレンス側のtifを作る
@@ -534,6 +538,7 @@ namespace CSRender
 				logMsg += "例外の生じた処理：リファレンスPDFのTIFF画像生成" + Environment.NewLine;
 				logMsg += ex.Message + "\n" + ex.StackTrace + Environment.NewLine;
 				File.AppendAllText(Path.Combine(ErrLogFileDir, "CSRender.log"), logMsg);
+				return;
 			}
 			ResultConsole.Text += "<TIFF変換完了>\r\n\r\n";
 			DoEvents();
@@ -555,6 +560,7 @@ namespace CSRender
 				logMsg += "例外の生じた処理：検版処理" + Environment.NewLine;
 				logMsg += ex.Message + "\n" + ex.StackTrace + Environment.NewLine;
 				File.AppendAllText(Path.Combine(ErrLogFileDir, "CSRender.log"), logMsg);
+				return;
 			}
 
 			//検版ログの出力
@@ -632,46 +638,48 @@ namespace CSRender
 		//検版中、Verifyのログを出力する
 		private void outputLog(string workDir)
 		{
-			StreamReader sr2 = new StreamReader(Directory.GetFiles(workDir, "*.log", System.IO.SearchOption.TopDirectoryOnly)[0], System.Text.Encoding.GetEncoding("Shift-JIS"));
-			//workdirにあるlogファイルを(文字化けしないように)Shift-JISで読み込んでおく
-			string strLine2 = "";
-			int count = 0;
-			while (sr2.EndOfStream == false)
+			using (StreamReader sr2 = new StreamReader(Directory.GetFiles(workDir, "*.log", System.IO.SearchOption.TopDirectoryOnly)[0], System.Text.Encoding.GetEncoding("Shift-JIS")))
 			{
-				strLine2 = sr2.ReadLine();
-				count++;
-				switch (count)
+				//workdirにあるlogファイルを(文字化けしないように)Shift-JISで読み込んでおく
+				string strLine2 = "";
+				int count = 0;
+				while (sr2.EndOfStream == false)
 				{
-					case 14:
-						strLine2 = strLine2.Substring(0, 66);
-						break;
-					case 19:
-						strLine2 = strLine2.Substring(0, 66);
-						break;
-					case 36:
-						strLine2 = strLine2.Substring(0, 66);
-						break;
-					case 37:
-						strLine2 = strLine2.Substring(0, 66);
-						break;
-					case 38:
-						strLine2 = strLine2.Substring(0, 66);
-						break;
-					case 39:
-						strLine2 = strLine2.Substring(0, 66);
-						break;
-					default:
-						break;
+					strLine2 = sr2.ReadLine();
+					count++;
+					switch (count)
+					{
+						case 14:
+							strLine2 = strLine2.Substring(0, 66);
+							break;
+						case 19:
+							strLine2 = strLine2.Substring(0, 66);
+							break;
+						case 36:
+							strLine2 = strLine2.Substring(0, 66);
+							break;
+						case 37:
+							strLine2 = strLine2.Substring(0, 66);
+							break;
+						case 38:
+							strLine2 = strLine2.Substring(0, 66);
+							break;
+						case 39:
+							strLine2 = strLine2.Substring(0, 66);
+							break;
+						default:
+							break;
+					}
+					//1行目から13行目は読み飛ばす
+					if (count > 13 && count < 40)
+					{
+						ResultConsole.Text += strLine2 + "\r\n";
+						ResultConsole.ScrollToEnd();
+						DoEvents();
+					}
 				}
-				//1行目から13行目は読み飛ばす
-				if (count > 13 && count < 40)
-				{
-					ResultConsole.Text += strLine2 + "\r\n";
-					ResultConsole.ScrollToEnd();
-					DoEvents();
-				}
+				sr2.Close();
 			}
-			sr2.Close();
 		}
 
 		private void TIFFButtonClick(object sender, RoutedEventArgs e)

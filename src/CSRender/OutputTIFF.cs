@@ -31,11 +31,11 @@ namespace CSRender
 			//入力は /F で渡す ("/"や"-"で始まるパスもオプションと見なされない)
 			args.Add("/F");
 			args.Add(input);
-			return run(Path.Combine(ExeDir(), "CSRender.exe"), args);
+			return run(Path.Combine(ExeDir(), "CSRender.exe"), args, out _);
 		}
 
-		//exeを起動して終了を待ち、標準出力を返す
-		internal static string run(string exePath, IEnumerable<string> args)
+		//exeを起動して終了を待ち、標準出力と終了コードを返す
+		internal static string run(string exePath, IEnumerable<string> args, out int exitCode)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo(exePath, Ut.Ut.makeCmdLine(args));
 			psi.UseShellExecute = false;
@@ -45,6 +45,7 @@ namespace CSRender
 			{
 				string output = p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
+				exitCode = p.ExitCode;
 				return output;
 			}
 		}
