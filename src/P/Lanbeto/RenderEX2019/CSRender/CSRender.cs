@@ -263,6 +263,7 @@ namespace CSRender
 			PdfiumViewer.PdfDocument docG = PdfDocument.Load(pdfPath);		// 描画対象
 			PdfiumViewer.PdfDocument docGRef = PdfDocument.Load(refPdfPath);		// 比較相手
 			int totalPage = docG.PageCount;
+			int refTotalPage = docGRef.PageCount;
 			// 対象ページ配列
 			uint[] pageRangeArray = makePageRange(inPageRange, (uint)totalPage);
 
@@ -316,7 +317,7 @@ namespace CSRender
 					}
 				}
 
-				if ((int)i > docGRef.PageCount)
+				if ((int)i > refTotalPage)
 				{
 					// 比較相手にないページ（hashRefは空のまま不一致）
 				}
@@ -371,7 +372,7 @@ namespace CSRender
 
 
 					// 比較相手にないページはTgtの画像のみ
-					if ((int)i <= docGRef.PageCount)
+					if ((int)i <= refTotalPage)
 					{
 						if (bmpCacheRef == null)
 						{
