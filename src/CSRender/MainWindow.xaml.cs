@@ -118,7 +118,6 @@ namespace CSRender
 		private void PageBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
 		{
 			TextBox box = (TextBox)sender;
-			string input_c1 = box.Text;
 			string input_c2 = e.Text;
 			string regex_pattern = "[0-9,-]";
 			Regex regex = new Regex(regex_pattern);

@@ -54,10 +54,8 @@ public class Ut {
    }
    public static Process DoCmd(IEnumerable<string> cmdAndArgs, bool bSameConsole = true, bool bEcho = true, bool bWait = false, int nWaitLimitMSec = -1) {
       string subExeExtended = cmdAndArgs.First();
-      string args="";
-      args = makeCmdLine(cmdAndArgs.Skip(1));
-      Process subProc;
-      subProc = new Process();
+      string args = makeCmdLine(cmdAndArgs.Skip(1));
+      Process subProc = new Process();
       subProc.StartInfo.FileName = subExeExtended;
       subProc.StartInfo.Arguments = args;
       if (bSameConsole) {

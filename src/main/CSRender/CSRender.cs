@@ -168,7 +168,7 @@ namespace CSRender
 
 				PdfRenderFlags	flags = PdfRenderFlags.CorrectFromDpi | PdfRenderFlags.ForPrinting;
 				
-				using (System.Drawing.Bitmap b = RenderRgbBitMap(docG, index, (float)pm.Dpi, (float)pm.Dpi, flags))
+				using (System.Drawing.Bitmap b = RenderRgbBitMap(docG, index, pm.Dpi, pm.Dpi, flags))
 				{
 					// メモリストリームにいったんＢＭＰで保存しておいて、ハッシュ計算を行う
 					b.Save(mem, System.Drawing.Imaging.ImageFormat.Bmp);
@@ -184,8 +184,7 @@ namespace CSRender
 				// 長さ64文字のhex文字列を返す
 				if (bHash)
 				{
-					string	val = GetHashValue(mem);
-					otHashCode = val;
+					otHashCode = GetHashValue(mem);
 				}
 
 				// スレッドＩＤ取得
@@ -338,8 +337,7 @@ namespace CSRender
 
 				#region "Compare"
 
-				DateTime now = DateTime.Now;
-				string fcs = now.ToString();
+				string fcs = DateTime.Now.ToString();
 
 				if (hashTgt != hashRef)
 				{
@@ -444,7 +442,7 @@ namespace CSRender
 			PdfRenderFlags	flags = PdfRenderFlags.CorrectFromDpi | PdfRenderFlags.ForPrinting;
 			
 			// ＢＭＰ取得の際にRGB２４変換を挟みます。
-			System.Drawing.Bitmap b = RenderRgbBitMap(docG, index, (float)pm.Dpi, (float)pm.Dpi, flags);
+			System.Drawing.Bitmap b = RenderRgbBitMap(docG, index, pm.Dpi, pm.Dpi, flags);
 			b.Save(mem, System.Drawing.Imaging.ImageFormat.Bmp);
 			mem.Flush();
 			b.Dispose();

@@ -96,9 +96,7 @@ namespace CSRender.UtHash
 		{
 			var h = new HashHead();
 			h.SetRenderInfo(dpi, box, imType, jq);
-			string	fcs = baseName + "_" + h.GetRenderInfoStr() + ".json";
-
-			return fcs;
+			return baseName + "_" + h.GetRenderInfoStr() + ".json";
 		}
 
 		public static HashData load(

@@ -34,8 +34,7 @@ namespace CSRenderMain
                     return x == resName;
                 });
                 if( res.Count() == 1 ){
-                    var resStream = myAssembly.GetManifestResourceStream(res.First());
-                    return resStream;
+                    return myAssembly.GetManifestResourceStream(res.First());
                 }
                 return null;
             }
@@ -51,7 +50,6 @@ namespace CSRenderMain
             Assembly myAssemblyInfo = System.Reflection.Assembly.GetExecutingAssembly();
             System.Reflection.AssemblyName myAsmName = myAssemblyInfo.GetName();
             String appName = myAsmName.Name;
-            Version appVersion = myAsmName.Version;
             DispHelpNoArg();
             Console.Write("\r\n[Basic Rendering] 基本的なレンダリング\r\n\t"+appName+" [/<Render Options>] <PDFPath|PDFDir>\r\n\t/F <pdfPath|pdfDir> : pdfPath(pdfファイル名|ディレクトリ) /Fは省略可能\r\n\t/O|Output <output directory> : 出力ディレクトリ。\r\n        省略時はPDF指定の場合は同一階層の\".IMG\"フォルダ。\r\n        ディレクトリ指定の場合は\"<ディレクトリ名>.IMG\"、差分画像は\"<ディレクトリ名>.DiffImage\"。\r\n\r\n[Render Options] レンダリングオプション\r\n\t/D|Dpi <解像度> : 解像度指定 9 - 300dpi(default=72dpi)\r\n\t/JPG,/JPEG,/PNG,/TIF,/TIFF,/GIF,/BMP: Select one output format.(default=/JPG)\r\n\t/JPEGQ <quality>: Jpegの品質指定1-100(default=91)\r\n\r\n\t/P|Page <PageRange> : ページの範囲を指定する(省略時は全ページ)\r\n\t\t連続した範囲を指定する場合は、ハイフン（'-'）を用いる。終了側を省略すると最終pageまで。\r\n\t\t複数のページを指定する場合は、カンマ（','）を用いる\r\n\t\tEx. /P \"1,2,30-100\" //1,2pages and 30-100pages.\r\n\t[Unsupport] 未対応↓\r\n\t/L <input List text> : 入力PDFファイルリスト(*unsupport)\r\n\t/T  <tempPath> : テンポラリフォルダを指定（省略時は出力先フォルダと同じ(*unsupport no need)\r\n\t/OP <0|1> : オーバープリントのOn/Off (省略時は1)(*unsupport allways on[1])\r\n\t/U <0|1> : 同名上書き設定 0:上書きしない 1:上書き(*unsupport allways overwrite[1])\r\n\t/OFFSET <X> <Y> : ミリ単位でオフセットを指定する（省略時は共に0mm)(*unsupport)\r\n\t[Obs]/PDFium <0or1>: GoogoleのPDFiumViewerエンジンを使用する(default=1>\r\n\t[未]/BM,/BT,/BA,/BA,/BC: Select one box.(default=/BC:CrobBox): Boxies:MediaBox/BleedBox/TrimBox/ArtBox/CropBox\r\n\r\n[Make Hash command] 比較用ハッシュ値作成コマンド\r\n\t"+appName+" /MkHash ...<Render Options>... <PDF|PDF dir>\r\n\t/MKHash : ハッシュ値を出力する。前記の[Render Options]を指定すること\r\n\r\n[Compare command] 比較コマンド\r\n\t"+appName+" /FC ...<Render Options>... [/F]<Target PDF|PDF dir> [/Ref|Refernce] <Reference PDF|PDF dir>\r\n\t/FC\t: 2つのPDFを比較する。前記の[Render Options]を指定すること。無名引数が2つ必要です\r\n\t\t  事前に/MkHashを実行しておくことで高速に処理できる\r\n\t/Ref|Reference <<Reference PDF|PDF dir>> : 比較ファイル指定 \r\n\t/Result <result file> : 比較結果を格納するファイルパス\r\n\t\t/FCコマンドを指定すると一致したら0，不一致なら1を返却するようになる\r\n\t\t<result file>は、<pageNum(1始まり)>,<[OK] or [@Difference]>の行で構成される\r\n\r\n[ELSE ] その他のオプション\r\n\t/Para     <プロセス並行数>:本Exeの並行数を指定（デフォルト4)\r\n\t/ParaPage <ページ処理スレッド数>:ページ処理のスレッド数を指定（デフォルト4)\r\n\t[obs]/NoExeSepa :実行分離しない(遅い)\r\n\r\n/H or /? "
                 +" : This help");
