@@ -23,13 +23,13 @@ public class Ut {
       proc.EnableRaisingEvents = true;
       proc.Exited += new EventHandler((s, a) => {
          Console.WriteLine("SetAutoSelfKillByMainProcEnd:Exited Event!!!!");
-         Process subP = s as Process;
-         Console.WriteLine(string.Format("Sure ProcName is {0}({1}) {2}", subP.ProcessName, subP.Id, subP.StartInfo.Arguments));
+         Process mainP = s as Process;
+         Console.WriteLine(string.Format("Sure ProcName is {0}({1}) {2}", mainP.ProcessName, mainP.Id, mainP.StartInfo.Arguments));
          //!プロセスを終了しても,応答なしのやつが残るので、再実行ボタンでダメになる
          //!すぐに終了させると,まだ動的に読んでいるdll(icu.dll)などがつかんでいるのか起動に時間がかかる(しかも読み込み待ち状態なので重い)
          System.Threading.Thread.Sleep(10000); //10sec
-         subP.Close();
-         subP.Dispose();
+         mainP.Close();
+         mainP.Dispose();
          Console.WriteLine("SetAutoSelfKillByMainProcEnd:Exited Event!!!!(afer10sec)");
          Process.GetCurrentProcess().Kill(); //自己終了
       });
@@ -72,8 +72,8 @@ public class Ut {
          if (nWaitLimitMSec==-1) {
             subProc.WaitForExit();
          } else {
-            bool bTimeOut = subProc.WaitForExit(nWaitLimitMSec);
-            if (!bTimeOut) {
+            bool bExited = subProc.WaitForExit(nWaitLimitMSec);
+            if (!bExited) {
                Console.WriteLine("処理が終了しないので強制終了");
                subProc.Kill();
             }
