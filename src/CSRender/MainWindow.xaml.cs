@@ -677,7 +677,6 @@ namespace CSRender
 						DoEvents();
 					}
 				}
-				sr2.Close();
 			}
 		}
 
